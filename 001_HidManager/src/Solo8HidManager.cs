@@ -453,6 +453,79 @@ public partial class Solo8HidManager : IDisposable
     }
 
     /// <summary>
+    /// Drops any old connection and cached values, then opens the first HID device whose VendorID
+    /// and ProductID match, starts the input thread and learns the interface version. Returns false
+    /// when no such device is present; a failed open keeps its Win32 error in OpenError.
+    /// </summary>
+    [return: MarshalAs(UnmanagedType.U1)]
+    public unsafe bool Connect(int vid, int pid)
+    {
+        this.Disconnect();
+        this.ResetLocalVariables();
+        Guid hidGuid;
+        Module1.HidD_GetHidGuid(&hidGuid);
+        // DIGCF_PRESENT | DIGCF_DEVICEINTERFACE
+        void* deviceInfoSet = Module1.SetupDiGetClassDevsW(&hidGuid, null, null, 0x12);
+        _SP_DEVICE_INTERFACE_DATA interfaceData;
+        interfaceData.cbSize = (uint)sizeof(_SP_DEVICE_INTERFACE_DATA);
+        uint index = 0;
+        while (this.hidHandle == null && Module1.SetupDiEnumDeviceInterfaces(deviceInfoSet, null, &hidGuid, index, &interfaceData) != 0)
+        {
+            index++;
+            uint requiredSize = 0;
+            Module1.SetupDiGetDeviceInterfaceDetailW(deviceInfoSet, &interfaceData, null, 0, &requiredSize, null);
+            _SP_DEVICE_INTERFACE_DETAIL_DATA_W* detail = (_SP_DEVICE_INTERFACE_DETAIL_DATA_W*)Module1.malloc(requiredSize);
+            detail->cbSize = (uint)sizeof(_SP_DEVICE_INTERFACE_DETAIL_DATA_W);
+            string path = null;
+            if (Module1.SetupDiGetDeviceInterfaceDetailW(deviceInfoSet, &interfaceData, detail, requiredSize, null, null) != 0)
+            {
+                path = new string(detail->DevicePath);
+            }
+            Module1.free(detail);
+            if (path == null)
+            {
+                continue;
+            }
+            // GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, OPEN_EXISTING,
+            // FILE_FLAG_OVERLAPPED
+            void* handle = Module1.CreateFileW(path, 0xC0000000, 3, null, 3, 0x40000000, null);
+            if (handle == (void*)-1)
+            {
+                this.hidOpenError = (int)Module1.GetLastError();
+                continue;
+            }
+            _HIDD_ATTRIBUTES attributes;
+            attributes.Size = (uint)sizeof(_HIDD_ATTRIBUTES);
+            if (Module1.HidD_GetAttributes(handle, &attributes) != 0 && attributes.VendorID == vid && attributes.ProductID == pid)
+            {
+                this.hidHandle = handle;
+                this.hidDevicePath = path;
+            }
+            else
+            {
+                Module1.CloseHandle(handle);
+            }
+        }
+        Module1.SetupDiDestroyDeviceInfoList(deviceInfoSet);
+        if (this.hidHandle == null)
+        {
+            return false;
+        }
+        this.hidReadEvent = Module1.CreateEventW(null, 1, 0, null);
+        this.hidWriteEvent = Module1.CreateEventW(null, 1, 0, null);
+        this.hidOverlappedRead = (_OVERLAPPED*)Module1.malloc((ulong)sizeof(_OVERLAPPED));
+        this.hidOverlappedWrite = (_OVERLAPPED*)Module1.malloc((ulong)sizeof(_OVERLAPPED));
+        *this.hidOverlappedRead = new _OVERLAPPED { hEvent = this.hidReadEvent };
+        *this.hidOverlappedWrite = new _OVERLAPPED { hEvent = this.hidWriteEvent };
+        this.hidConnectVid = vid;
+        this.hidConnectPid = pid;
+        this.hidConnected = true;
+        this.SetupInputThread();
+        this.DetermineHidInterfaceVersion();
+        return true;
+    }
+
+    /// <summary>
     /// Order matters: the input thread is told to stop and its pending read is cancelled before
     /// Join, otherwise Join could block on an overlapped read that never completes; handles and
     /// OVERLAPPED blocks are freed only after the thread that uses them has exited.
@@ -528,6 +601,153 @@ public partial class Solo8HidManager : IDisposable
     }
 
     /// <summary>
+    /// Reads one input report at a time until told to stop and decodes it by its select code (byte
+    /// 1) into the cached fields, each under its lock, waking the callers that wait on that lock. A
+    /// failed read that was not asked for sets InputError and ends the thread.
+    /// </summary>
+    private unsafe void DoInputThread()
+    {
+        byte[] report = new byte[Solo8HidManager.hidInputReportSize];
+        // An information string comes in two pieces, offset 0 then offset 16.
+        byte[] infoText = new byte[Solo8HidManager.hidMaxInfoSize];
+        int infoPieceSelect = -1;
+        while (!this.hidInputCancelPending)
+        {
+            uint bytesRead = 0;
+            int read;
+            fixed (byte* buffer = report)
+            {
+                read = Module1.ReadFile(this.hidHandle, buffer, (uint)report.Length, &bytesRead, this.hidOverlappedRead);
+                // ERROR_IO_PENDING
+                if (read == 0 && Module1.GetLastError() == 997)
+                {
+                    read = Module1.GetOverlappedResult(this.hidHandle, this.hidOverlappedRead, &bytesRead, 1);
+                }
+            }
+            if (read == 0)
+            {
+                if (!this.hidInputCancelPending)
+                {
+                    this.hidInputError = true;
+                }
+                break;
+            }
+            byte select = report[1];
+            Monitor.Enter(this.hidInputLock);
+            this.hidInputSelectCode = select;
+            this.hidInputRecordCount++;
+            Monitor.Exit(this.hidInputLock);
+            if (select == Solo8HidManager.HID_INFO_HID_IF_VER_SEL)
+            {
+                Monitor.Enter(this.ifverLock);
+                this.ifverVersion = BitConverter.ToUInt16(report, 2);
+                this.ifverValid = true;
+                bool buttonChanged = this.camButtonState != report[4];
+                this.camButtonState = report[4];
+                this.camSensorState = report[5];
+                this.camFrameWidth = BitConverter.ToUInt16(report, 6);
+                this.camFrameHeight = BitConverter.ToUInt16(report, 8);
+                this.camFrameRate = BitConverter.ToUInt16(report, 10) / 100.0;
+                Monitor.PulseAll(this.ifverLock);
+                Monitor.Exit(this.ifverLock);
+                if (buttonChanged)
+                {
+                    this.hidInputAsyncOperation.Post(this.ButtonChangedCallback, new ButtonChangedEventArgs(report[4]));
+                }
+            }
+            else if (select == Solo8HidManager.HID_INFO_ROI_VER0_SEL || select == Solo8HidManager.HID_INFO_ROI_PTZ_SEL)
+            {
+                Monitor.Enter(this.roiLock);
+                this.roiX0 = BitConverter.ToUInt16(report, 2);
+                this.roiY0 = BitConverter.ToUInt16(report, 4);
+                this.roiX1 = BitConverter.ToUInt16(report, 6);
+                this.roiY1 = BitConverter.ToUInt16(report, 8);
+                this.roiMinX0 = BitConverter.ToUInt16(report, 10);
+                this.roiMinY0 = BitConverter.ToUInt16(report, 12);
+                this.roiMaxX1 = BitConverter.ToUInt16(report, 14);
+                this.roiMaxY1 = BitConverter.ToUInt16(report, 16);
+                this.roiValid = true;
+                Monitor.PulseAll(this.roiLock);
+                Monitor.Exit(this.roiLock);
+            }
+            else if (select == Solo8HidManager.HID_INFO_VIDEO_FRAME_SEL)
+            {
+                Monitor.Enter(this.frameLock);
+                this.frameActive = report[2] != 0;
+                this.frameMode = (HidVideoMode)report[3];
+                this.frameWidth = BitConverter.ToUInt16(report, 4);
+                this.frameHeight = BitConverter.ToUInt16(report, 6);
+                this.frameRate = BitConverter.ToUInt16(report, 8) / 100.0;
+                this.frameValid = true;
+                Monitor.PulseAll(this.frameLock);
+                Monitor.Exit(this.frameLock);
+            }
+            else if (select == Solo8HidManager.HID_INFO_VIDEO_CONTROL_SEL)
+            {
+                Monitor.Enter(this.vctrlLock);
+                this.vctrlBrightness = BitConverter.ToInt16(report, 2);
+                this.vctrlContrast = BitConverter.ToUInt16(report, 4);
+                this.vctrlSaturation = BitConverter.ToUInt16(report, 6);
+                this.vctrlSharpness = BitConverter.ToUInt16(report, 8);
+                this.vctrlValid = true;
+                Monitor.PulseAll(this.vctrlLock);
+                Monitor.Exit(this.vctrlLock);
+            }
+            else if (select == Solo8HidManager.HID_INFO_MJPEG_YUV_MODE_SEL)
+            {
+                Monitor.Enter(this.mjpegYuvModeLock);
+                this.mjpegYuvModeCurrent = report[2];
+                this.mjpegYuvModeSupported = report[3];
+                this.mjpegYuvModeUsbSpeed = report[4];
+                this.mjpegYuvModeValid = true;
+                Monitor.PulseAll(this.mjpegYuvModeLock);
+                Monitor.Exit(this.mjpegYuvModeLock);
+            }
+            else if (select >= Solo8HidManager.HID_INFO_PRODUCT_NAME_SEL && select <= Solo8HidManager.HID_INFO_AUTH_SERIAL_NUMBER_SEL)
+            {
+                if (report[2] == 0)
+                {
+                    Array.Copy(report, 3, infoText, 0, 16);
+                    infoPieceSelect = select;
+                }
+                else if (report[2] == 16 && infoPieceSelect == select)
+                {
+                    Array.Copy(report, 3, infoText, 16, 16);
+                    infoPieceSelect = -1;
+                    string text = System.Text.Encoding.ASCII.GetString(infoText).TrimEnd('\0');
+                    Monitor.Enter(this.infoLock);
+                    switch (select)
+                    {
+                        case 64: this.infoProductName = text; break;
+                        case 65: this.infoSerialNumber = text; break;
+                        case 66: this.infoHardwareRevision = text; break;
+                        case 67: this.infoFactoryRevision = text; break;
+                        case 68: this.infoImageSensor = text; break;
+                        case 69: this.infoFirmwareVersion = text; break;
+                        case 70: this.infoCameraConfiguration = text; break;
+                        default: this.infoAuthSerialNumber = text; break;
+                    }
+                    this.infoLastSelect = select;
+                    Monitor.PulseAll(this.infoLock);
+                    Monitor.Exit(this.infoLock);
+                }
+            }
+            else if (select == Solo8HidManager.HID_INFO_EEPROM_STATUS_SEL)
+            {
+                Monitor.Enter(this.eepromLock);
+                this.eepromFuncCode = report[2];
+                this.eepromPage = BitConverter.ToUInt16(report, 3);
+                this.eepromDone = report[5];
+                this.eepromResult = report[6];
+                this.eepromBufReady = report[7];
+                this.eepromBufChecksum = BitConverter.ToUInt16(report, 8);
+                Monitor.PulseAll(this.eepromLock);
+                Monitor.Exit(this.eepromLock);
+            }
+        }
+    }
+
+    /// <summary>
     /// Asks for the interface version (select 0) and waits at most 500 ms for the input thread to
     /// mark it valid; on timeout the version stays at its previous value.
     /// </summary>
@@ -540,6 +760,53 @@ public partial class Solo8HidManager : IDisposable
             Monitor.Wait(this.ifverLock, 500);
         }
         Monitor.Exit(this.ifverLock);
+    }
+
+    /// <summary>
+    /// Writes one output report (report ID 0, then the command) and waits until it is written.
+    /// </summary>
+    private unsafe bool WriteOutputReport(byte[] report)
+    {
+        uint bytesWritten = 0;
+        int written;
+        fixed (byte* buffer = report)
+        {
+            written = Module1.WriteFile(this.hidHandle, buffer, (uint)report.Length, &bytesWritten, this.hidOverlappedWrite);
+            // ERROR_IO_PENDING
+            if (written == 0 && Module1.GetLastError() == 997)
+            {
+                written = Module1.GetOverlappedResult(this.hidHandle, this.hidOverlappedWrite, &bytesWritten, 1);
+            }
+        }
+        return written != 0 && bytesWritten == report.Length;
+    }
+
+    /// <summary>
+    /// Writes a command with a select code or page as its argument, little-endian in bytes 2 and 3.
+    /// </summary>
+    private bool WriteCommand(byte command, int argument)
+    {
+        byte[] report = new byte[Solo8HidManager.hidOutputReportSize];
+        report[1] = command;
+        report[2] = (byte)argument;
+        report[3] = (byte)(argument >> 8);
+        return this.WriteOutputReport(report);
+    }
+
+    /// <summary>
+    /// The camera streams the status report of this select from then on.
+    /// </summary>
+    private void SetStatusMessageSelect(byte select)
+    {
+        this.WriteCommand(Solo8HidManager.HID_SET_STATUS_INFO_SEL_CMD_ID, select);
+    }
+
+    /// <summary>
+    /// The camera streams the information string of this select (64 to 71) from then on.
+    /// </summary>
+    private void SetCameraInformationSelect(byte select)
+    {
+        this.WriteCommand(Solo8HidManager.HID_SET_CAMERA_INFO_SEL_CMD_ID, select);
     }
 
     public bool InputError
@@ -1429,6 +1696,48 @@ public partial class Solo8HidManager : IDisposable
         };
         this.hidAsyncThread = thread;
         this.hidAsyncThread.Start();
+    }
+
+    /// <summary>
+    /// Asks the camera to erase the 64K sector that starts at this page.
+    /// </summary>
+    private bool EraseEeprom64kSector(int page)
+    {
+        return this.WriteCommand(Solo8HidManager.HID_EEPROM_ERASE_64K_CMD_ID, page);
+    }
+
+    /// <summary>
+    /// Sends the 256 bytes of data from offset to the camera's page buffer, 16 bytes a report;
+    /// bytes past the end of data go as 0xFF, as erased flash. The sum of what was sent, kept in
+    /// eepromComputedChecksum, is checked against the buffer checksum the camera reports.
+    /// </summary>
+    private bool WriteEepromBuffer(byte[] data, int offset)
+    {
+        int checksum = 0;
+        bool written = true;
+        for (int chunk = 0; chunk < Solo8HidManager.EEPROM_PAGE_SIZE && written; chunk += 16)
+        {
+            byte[] report = new byte[Solo8HidManager.hidOutputReportSize];
+            report[1] = Solo8HidManager.HID_EEPROM_WRITE_BUFFER_CMD_ID;
+            report[2] = (byte)chunk;
+            for (int i = 0; i < 16; i++)
+            {
+                int index = offset + chunk + i;
+                report[3 + i] = index < data.Length ? data[index] : (byte)0xFF;
+                checksum += report[3 + i];
+            }
+            written = this.WriteOutputReport(report);
+        }
+        this.eepromComputedChecksum = checksum & 0xFFFF;
+        return written;
+    }
+
+    /// <summary>
+    /// Asks the camera to program its page buffer into this page.
+    /// </summary>
+    private bool ProgramEepromPage(int page)
+    {
+        return this.WriteCommand(Solo8HidManager.HID_EEPROM_PROGRAM_PAGE_CMD_ID, page);
     }
 
     /// <summary>
