@@ -47,7 +47,6 @@ public static unsafe class Module1
     private const uint ERROR_INSUFFICIENT_BUFFER = 122;
     private const uint ERROR_NO_MORE_ITEMS = 259;
     private const uint ERROR_OPERATION_ABORTED = 995;
-    private const uint ERROR_IO_PENDING = 997;
     private const uint ERROR_DEVICE_NOT_CONNECTED = 1167;
 
     private static readonly Guid HidGuid = new Guid("4d1e55b2-f16f-11cf-88cb-001111000030");

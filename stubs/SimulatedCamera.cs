@@ -102,7 +102,7 @@ public class SimulatedCamera
         }
     }
 
-    public int Number(string key, int numberBase = 10)
+    internal int Number(string key, int numberBase = 10)
     {
         return this.Values.TryGetValue(key, out string text) && text.Length > 0 ? Convert.ToInt32(text, numberBase) : 0;
     }
