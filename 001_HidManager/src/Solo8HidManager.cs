@@ -1606,9 +1606,7 @@ public partial class Solo8HidManager : IDisposable
         {
             throw new InvalidOperationException("Solo8HidManager control is currently busy.");
         }
-        // The stream is not disposed on this path, so the file stays open until the stream is
-        // finalized.
-        FileStream fileStream = new FileStream(firmwareFileName, FileMode.Open, FileAccess.Read);
+        using FileStream fileStream = new FileStream(firmwareFileName, FileMode.Open, FileAccess.Read);
         int length = (int)fileStream.Length;
         this.updateBytes = length;
         byte[] array = new byte[length];
@@ -1677,7 +1675,7 @@ public partial class Solo8HidManager : IDisposable
         {
             throw new InvalidOperationException("Solo8HidManager control is currently busy.");
         }
-        FileStream fileStream = new FileStream(configurationFileName, FileMode.Open, FileAccess.Read);
+        using FileStream fileStream = new FileStream(configurationFileName, FileMode.Open, FileAccess.Read);
         int length = (int)fileStream.Length;
         this.updateBytes = length;
         byte[] array = new byte[length];

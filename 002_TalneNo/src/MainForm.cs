@@ -177,11 +177,13 @@ namespace TalneNo
             }
             if (theResoureName != null)
             {
-                System.IO.Stream stream = myAssembly.GetManifestResourceStream(theResoureName);
-                // The resource length is assumed to fit in an Int32.
-                Int32 fileLength = (Int32)stream.Length;
-                buffer = new Byte[fileLength];
-                stream.Read(buffer, 0, fileLength);
+                using (System.IO.Stream stream = myAssembly.GetManifestResourceStream(theResoureName))
+                {
+                    // The resource length is assumed to fit in an Int32.
+                    Int32 fileLength = (Int32)stream.Length;
+                    buffer = new Byte[fileLength];
+                    stream.Read(buffer, 0, fileLength);
+                }
             }
             // Returns null when no resource name ends with FindName.
             return buffer;
