@@ -5,8 +5,6 @@ using System.IO;
 using System.Threading;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
-using System.Runtime.ExceptionServices;
-using System.Runtime.InteropServices;
 
 public partial class Solo8HidManager : IDisposable
 {
@@ -369,13 +367,13 @@ public partial class Solo8HidManager : IDisposable
 
     private int updateStartPage;
 
-    private ButtonChangedEventHandler eh;
+    private ButtonChangedEventHandler buttonChangedHandler;
 
-    private ReadCameraInfoAsyncCompletedEventHandler ei;
+    private ReadCameraInfoAsyncCompletedEventHandler readCameraInfoAsyncCompletedHandler;
 
-    private ProgressChangedEventHandler ej;
+    private ProgressChangedEventHandler updateProgressChangedHandler;
 
-    private AsyncCompletedEventHandler ek;
+    private AsyncCompletedEventHandler updateCompletedHandler;
 
     public unsafe Solo8HidManager()
     {
@@ -457,64 +455,63 @@ public partial class Solo8HidManager : IDisposable
     /// and ProductID match, starts the input thread and learns the interface version. Returns false
     /// when no such device is present; a failed open keeps its Win32 error in OpenError.
     /// </summary>
-    [return: MarshalAs(UnmanagedType.U1)]
     public unsafe bool Connect(int vid, int pid)
     {
         this.Disconnect();
         this.ResetLocalVariables();
         Guid hidGuid;
-        Module1.HidD_GetHidGuid(&hidGuid);
+        NativeMethods.HidD_GetHidGuid(&hidGuid);
         // DIGCF_PRESENT | DIGCF_DEVICEINTERFACE
-        void* deviceInfoSet = Module1.SetupDiGetClassDevsW(&hidGuid, null, null, 0x12);
+        void* deviceInfoSet = NativeMethods.SetupDiGetClassDevsW(&hidGuid, null, null, 0x12);
         _SP_DEVICE_INTERFACE_DATA interfaceData;
         interfaceData.cbSize = (uint)sizeof(_SP_DEVICE_INTERFACE_DATA);
         uint index = 0;
-        while (this.hidHandle == null && Module1.SetupDiEnumDeviceInterfaces(deviceInfoSet, null, &hidGuid, index, &interfaceData) != 0)
+        while (this.hidHandle == null && NativeMethods.SetupDiEnumDeviceInterfaces(deviceInfoSet, null, &hidGuid, index, &interfaceData) != 0)
         {
             index++;
             uint requiredSize = 0;
-            Module1.SetupDiGetDeviceInterfaceDetailW(deviceInfoSet, &interfaceData, null, 0, &requiredSize, null);
-            _SP_DEVICE_INTERFACE_DETAIL_DATA_W* detail = (_SP_DEVICE_INTERFACE_DETAIL_DATA_W*)Module1.malloc(requiredSize);
+            NativeMethods.SetupDiGetDeviceInterfaceDetailW(deviceInfoSet, &interfaceData, null, 0, &requiredSize, null);
+            _SP_DEVICE_INTERFACE_DETAIL_DATA_W* detail = (_SP_DEVICE_INTERFACE_DETAIL_DATA_W*)NativeMethods.malloc(requiredSize);
             detail->cbSize = (uint)sizeof(_SP_DEVICE_INTERFACE_DETAIL_DATA_W);
             string path = null;
-            if (Module1.SetupDiGetDeviceInterfaceDetailW(deviceInfoSet, &interfaceData, detail, requiredSize, null, null) != 0)
+            if (NativeMethods.SetupDiGetDeviceInterfaceDetailW(deviceInfoSet, &interfaceData, detail, requiredSize, null, null) != 0)
             {
                 path = new string(detail->DevicePath);
             }
-            Module1.free(detail);
+            NativeMethods.free(detail);
             if (path == null)
             {
                 continue;
             }
             // GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, OPEN_EXISTING,
             // FILE_FLAG_OVERLAPPED
-            void* handle = Module1.CreateFileW(path, 0xC0000000, 3, null, 3, 0x40000000, null);
+            void* handle = NativeMethods.CreateFileW(path, 0xC0000000, 3, null, 3, 0x40000000, null);
             if (handle == (void*)-1)
             {
-                this.hidOpenError = (int)Module1.GetLastError();
+                this.hidOpenError = (int)NativeMethods.GetLastError();
                 continue;
             }
             _HIDD_ATTRIBUTES attributes;
             attributes.Size = (uint)sizeof(_HIDD_ATTRIBUTES);
-            if (Module1.HidD_GetAttributes(handle, &attributes) != 0 && attributes.VendorID == vid && attributes.ProductID == pid)
+            if (NativeMethods.HidD_GetAttributes(handle, &attributes) != 0 && attributes.VendorID == vid && attributes.ProductID == pid)
             {
                 this.hidHandle = handle;
                 this.hidDevicePath = path;
             }
             else
             {
-                Module1.CloseHandle(handle);
+                NativeMethods.CloseHandle(handle);
             }
         }
-        Module1.SetupDiDestroyDeviceInfoList(deviceInfoSet);
+        NativeMethods.SetupDiDestroyDeviceInfoList(deviceInfoSet);
         if (this.hidHandle == null)
         {
             return false;
         }
-        this.hidReadEvent = Module1.CreateEventW(null, 1, 0, null);
-        this.hidWriteEvent = Module1.CreateEventW(null, 1, 0, null);
-        this.hidOverlappedRead = (_OVERLAPPED*)Module1.malloc((ulong)sizeof(_OVERLAPPED));
-        this.hidOverlappedWrite = (_OVERLAPPED*)Module1.malloc((ulong)sizeof(_OVERLAPPED));
+        this.hidReadEvent = NativeMethods.CreateEventW(null, 1, 0, null);
+        this.hidWriteEvent = NativeMethods.CreateEventW(null, 1, 0, null);
+        this.hidOverlappedRead = (_OVERLAPPED*)NativeMethods.malloc((ulong)sizeof(_OVERLAPPED));
+        this.hidOverlappedWrite = (_OVERLAPPED*)NativeMethods.malloc((ulong)sizeof(_OVERLAPPED));
         *this.hidOverlappedRead = new _OVERLAPPED { hEvent = this.hidReadEvent };
         *this.hidOverlappedWrite = new _OVERLAPPED { hEvent = this.hidWriteEvent };
         this.hidConnectVid = vid;
@@ -535,18 +532,18 @@ public partial class Solo8HidManager : IDisposable
         if (this.hidInputThread != null)
         {
             this.hidInputCancelPending = true;
-            Module1.CancelIo(this.hidHandle);
+            NativeMethods.CancelIo(this.hidHandle);
             this.hidInputThread.Join();
             this.hidInputThread = null;
         }
         // Events and overlapped blocks are only released when the device handle is open.
         if (this.hidHandle != null)
         {
-            Module1.CloseHandle(this.hidReadEvent);
-            Module1.CloseHandle(this.hidWriteEvent);
-            Module1.free(this.hidOverlappedRead);
-            Module1.free(this.hidOverlappedWrite);
-            Module1.CloseHandle(this.hidHandle);
+            NativeMethods.CloseHandle(this.hidReadEvent);
+            NativeMethods.CloseHandle(this.hidWriteEvent);
+            NativeMethods.free(this.hidOverlappedRead);
+            NativeMethods.free(this.hidOverlappedWrite);
+            NativeMethods.CloseHandle(this.hidHandle);
             this.hidHandle = null;
         }
         this.hidDevicePath = null;
@@ -555,7 +552,6 @@ public partial class Solo8HidManager : IDisposable
 
     public bool IsConnected
     {
-        [return: MarshalAs(UnmanagedType.U1)]
         get
         {
             return this.hidConnected;
@@ -617,11 +613,11 @@ public partial class Solo8HidManager : IDisposable
             int read;
             fixed (byte* buffer = report)
             {
-                read = Module1.ReadFile(this.hidHandle, buffer, (uint)report.Length, &bytesRead, this.hidOverlappedRead);
+                read = NativeMethods.ReadFile(this.hidHandle, buffer, (uint)report.Length, &bytesRead, this.hidOverlappedRead);
                 // ERROR_IO_PENDING
-                if (read == 0 && Module1.GetLastError() == 997)
+                if (read == 0 && NativeMethods.GetLastError() == 997)
                 {
-                    read = Module1.GetOverlappedResult(this.hidHandle, this.hidOverlappedRead, &bytesRead, 1);
+                    read = NativeMethods.GetOverlappedResult(this.hidHandle, this.hidOverlappedRead, &bytesRead, 1);
                 }
             }
             if (read == 0)
@@ -771,11 +767,11 @@ public partial class Solo8HidManager : IDisposable
         int written;
         fixed (byte* buffer = report)
         {
-            written = Module1.WriteFile(this.hidHandle, buffer, (uint)report.Length, &bytesWritten, this.hidOverlappedWrite);
+            written = NativeMethods.WriteFile(this.hidHandle, buffer, (uint)report.Length, &bytesWritten, this.hidOverlappedWrite);
             // ERROR_IO_PENDING
-            if (written == 0 && Module1.GetLastError() == 997)
+            if (written == 0 && NativeMethods.GetLastError() == 997)
             {
-                written = Module1.GetOverlappedResult(this.hidHandle, this.hidOverlappedWrite, &bytesWritten, 1);
+                written = NativeMethods.GetOverlappedResult(this.hidHandle, this.hidOverlappedWrite, &bytesWritten, 1);
             }
         }
         return written != 0 && bytesWritten == report.Length;
@@ -811,7 +807,6 @@ public partial class Solo8HidManager : IDisposable
 
     public bool InputError
     {
-        [return: MarshalAs(UnmanagedType.U1)]
         get
         {
             return this.hidInputError;
@@ -834,32 +829,31 @@ public partial class Solo8HidManager : IDisposable
         [MethodImpl(MethodImplOptions.Synchronized)]
         add
         {
-            this.eh = (ButtonChangedEventHandler)Delegate.Combine(this.eh, value);
+            this.buttonChangedHandler = (ButtonChangedEventHandler)Delegate.Combine(this.buttonChangedHandler, value);
         }
         [MethodImpl(MethodImplOptions.Synchronized)]
         remove
         {
-            this.eh = (ButtonChangedEventHandler)Delegate.Remove(this.eh, value);
+            this.buttonChangedHandler = (ButtonChangedEventHandler)Delegate.Remove(this.buttonChangedHandler, value);
         }
     }
 
-    [SpecialName]
-    protected void raise_ButtonChanged(ButtonChangedEventArgs value0)
+    protected void raise_ButtonChanged(ButtonChangedEventArgs e)
     {
-        ButtonChangedEventHandler eh = this.eh;
-        if (eh != null)
+        ButtonChangedEventHandler buttonChangedEventHandler = this.buttonChangedHandler;
+        if (buttonChangedEventHandler != null)
         {
-            eh(value0);
+            buttonChangedEventHandler(e);
         }
     }
 
     public void ButtonChangedCallback(object state)
     {
         ButtonChangedEventArgs e = (ButtonChangedEventArgs)state;
-        ButtonChangedEventHandler eh = this.eh;
-        if (eh != null)
+        ButtonChangedEventHandler buttonChangedEventHandler = this.buttonChangedHandler;
+        if (buttonChangedEventHandler != null)
         {
-            eh(e);
+            buttonChangedEventHandler(e);
         }
     }
 
@@ -1359,7 +1353,6 @@ public partial class Solo8HidManager : IDisposable
 
     public bool IsBusy
     {
-        [return: MarshalAs(UnmanagedType.U1)]
         get
         {
             int busy;
@@ -1523,29 +1516,28 @@ public partial class Solo8HidManager : IDisposable
         [MethodImpl(MethodImplOptions.Synchronized)]
         add
         {
-            this.ei = (ReadCameraInfoAsyncCompletedEventHandler)Delegate.Combine(this.ei, value);
+            this.readCameraInfoAsyncCompletedHandler = (ReadCameraInfoAsyncCompletedEventHandler)Delegate.Combine(this.readCameraInfoAsyncCompletedHandler, value);
         }
         [MethodImpl(MethodImplOptions.Synchronized)]
         remove
         {
-            this.ei = (ReadCameraInfoAsyncCompletedEventHandler)Delegate.Remove(this.ei, value);
+            this.readCameraInfoAsyncCompletedHandler = (ReadCameraInfoAsyncCompletedEventHandler)Delegate.Remove(this.readCameraInfoAsyncCompletedHandler, value);
         }
     }
 
-    [SpecialName]
-    protected void raise_ReadCameraInfoAsyncCompleted(object value0, ReadCameraInfoAsyncCompletedEventArgs value1)
+    protected void raise_ReadCameraInfoAsyncCompleted(object sender, ReadCameraInfoAsyncCompletedEventArgs e)
     {
-        ReadCameraInfoAsyncCompletedEventHandler readCameraInfoAsyncCompletedEventHandler = this.ei;
+        ReadCameraInfoAsyncCompletedEventHandler readCameraInfoAsyncCompletedEventHandler = this.readCameraInfoAsyncCompletedHandler;
         if (readCameraInfoAsyncCompletedEventHandler != null)
         {
-            readCameraInfoAsyncCompletedEventHandler(value0, value1);
+            readCameraInfoAsyncCompletedEventHandler(sender, e);
         }
     }
 
     public void ReadCameraInfoAsyncCompletedCallback(object state)
     {
         ReadCameraInfoAsyncCompletedEventArgs e = (ReadCameraInfoAsyncCompletedEventArgs)state;
-        ReadCameraInfoAsyncCompletedEventHandler readCameraInfoAsyncCompletedEventHandler = this.ei;
+        ReadCameraInfoAsyncCompletedEventHandler readCameraInfoAsyncCompletedEventHandler = this.readCameraInfoAsyncCompletedHandler;
         if (readCameraInfoAsyncCompletedEventHandler != null)
         {
             readCameraInfoAsyncCompletedEventHandler(this, e);
@@ -1928,29 +1920,28 @@ public partial class Solo8HidManager : IDisposable
         [MethodImpl(MethodImplOptions.Synchronized)]
         add
         {
-            this.ej = (ProgressChangedEventHandler)Delegate.Combine(this.ej, value);
+            this.updateProgressChangedHandler = (ProgressChangedEventHandler)Delegate.Combine(this.updateProgressChangedHandler, value);
         }
         [MethodImpl(MethodImplOptions.Synchronized)]
         remove
         {
-            this.ej = (ProgressChangedEventHandler)Delegate.Remove(this.ej, value);
+            this.updateProgressChangedHandler = (ProgressChangedEventHandler)Delegate.Remove(this.updateProgressChangedHandler, value);
         }
     }
 
-    [SpecialName]
-    protected void raise_UpdateProgressChanged(object value0, ProgressChangedEventArgs value1)
+    protected void raise_UpdateProgressChanged(object sender, ProgressChangedEventArgs e)
     {
-        ProgressChangedEventHandler updateProgressChangedEventHandler = this.ej;
+        ProgressChangedEventHandler updateProgressChangedEventHandler = this.updateProgressChangedHandler;
         if (updateProgressChangedEventHandler != null)
         {
-            updateProgressChangedEventHandler(value0, value1);
+            updateProgressChangedEventHandler(sender, e);
         }
     }
 
     public void UpdateProgressChangedCallback(object state)
     {
         ProgressChangedEventArgs e = (ProgressChangedEventArgs)state;
-        ProgressChangedEventHandler updateProgressChangedEventHandler = this.ej;
+        ProgressChangedEventHandler updateProgressChangedEventHandler = this.updateProgressChangedHandler;
         if (updateProgressChangedEventHandler != null)
         {
             updateProgressChangedEventHandler(this, e);
@@ -1962,29 +1953,28 @@ public partial class Solo8HidManager : IDisposable
         [MethodImpl(MethodImplOptions.Synchronized)]
         add
         {
-            this.ek = (AsyncCompletedEventHandler)Delegate.Combine(this.ek, value);
+            this.updateCompletedHandler = (AsyncCompletedEventHandler)Delegate.Combine(this.updateCompletedHandler, value);
         }
         [MethodImpl(MethodImplOptions.Synchronized)]
         remove
         {
-            this.ek = (AsyncCompletedEventHandler)Delegate.Remove(this.ek, value);
+            this.updateCompletedHandler = (AsyncCompletedEventHandler)Delegate.Remove(this.updateCompletedHandler, value);
         }
     }
 
-    [SpecialName]
-    protected void raise_UpdateCompleted(object value0, AsyncCompletedEventArgs value1)
+    protected void raise_UpdateCompleted(object sender, AsyncCompletedEventArgs e)
     {
-        AsyncCompletedEventHandler asyncCompletedEventHandler = this.ek;
+        AsyncCompletedEventHandler asyncCompletedEventHandler = this.updateCompletedHandler;
         if (asyncCompletedEventHandler != null)
         {
-            asyncCompletedEventHandler(value0, value1);
+            asyncCompletedEventHandler(sender, e);
         }
     }
 
     public void UpdateCompletedCallback(object state)
     {
         AsyncCompletedEventArgs e = (AsyncCompletedEventArgs)state;
-        AsyncCompletedEventHandler asyncCompletedEventHandler = this.ek;
+        AsyncCompletedEventHandler asyncCompletedEventHandler = this.updateCompletedHandler;
         if (asyncCompletedEventHandler != null)
         {
             asyncCompletedEventHandler(this, e);
@@ -1995,8 +1985,7 @@ public partial class Solo8HidManager : IDisposable
     /// Disposing only disconnects; calling it more than once is harmless because Disconnect checks
     /// for an open thread and handle.
     /// </summary>
-    [HandleProcessCorruptedStateExceptions]
-    protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
+    protected virtual void Dispose(bool disposing)
     {
         this.Disconnect();
     }

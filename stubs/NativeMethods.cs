@@ -40,7 +40,7 @@ public unsafe struct _OVERLAPPED
     public void* hEvent;
 }
 
-public static unsafe class Module1
+public static unsafe class NativeMethods
 {
     private const uint ERROR_INVALID_HANDLE = 6;
     private const uint ERROR_FILE_NOT_FOUND = 2;
