@@ -409,9 +409,9 @@ public partial class Solo8HidManager : IDisposable
         this.optionsLock = new object();
         this.eepromLock = new object();
         this.eepromPageLock = new object();
-        this.optionsBuffer = new byte[16];
-        this.profileBuffer = new byte[256];
-        this.eepromPageBuffer = new byte[256];
+        this.optionsBuffer = new byte[Solo8HidManager.hidCameraOptionsSize];
+        this.profileBuffer = new byte[Solo8HidManager.hidMaxProfileSize];
+        this.eepromPageBuffer = new byte[Solo8HidManager.EEPROM_PAGE_SIZE];
     }
 
     private void DisconnectOnExit()
@@ -749,7 +749,7 @@ public partial class Solo8HidManager : IDisposable
     /// </summary>
     private void DetermineHidInterfaceVersion()
     {
-        this.SetStatusMessageSelect(0);
+        this.SetStatusMessageSelect(Solo8HidManager.HID_INFO_HID_IF_VER_SEL);
         Monitor.Enter(this.ifverLock);
         if (!this.ifverValid)
         {
@@ -910,7 +910,7 @@ public partial class Solo8HidManager : IDisposable
         Monitor.Exit(this.ifverLock);
         if (!flag && this.hidConnected)
         {
-            this.SetStatusMessageSelect(0);
+            this.SetStatusMessageSelect(Solo8HidManager.HID_INFO_HID_IF_VER_SEL);
             Monitor.Enter(this.ifverLock);
             if (this.ifverValid)
             {
@@ -937,7 +937,7 @@ public partial class Solo8HidManager : IDisposable
         Monitor.Exit(this.infoLock);
         if (infoProductName == null)
         {
-            this.SetCameraInformationSelect(64);
+            this.SetCameraInformationSelect(Solo8HidManager.HID_INFO_PRODUCT_NAME_SEL);
             Monitor.Enter(this.infoLock);
             if (this.infoProductName == null)
             {
@@ -956,7 +956,7 @@ public partial class Solo8HidManager : IDisposable
         Monitor.Exit(this.infoLock);
         if (infoSerialNumber == null)
         {
-            this.SetCameraInformationSelect(65);
+            this.SetCameraInformationSelect(Solo8HidManager.HID_INFO_SERIAL_NUMBER_SEL);
             Monitor.Enter(this.infoLock);
             if (this.infoSerialNumber == null)
             {
@@ -975,7 +975,7 @@ public partial class Solo8HidManager : IDisposable
         Monitor.Exit(this.infoLock);
         if (infoHardwareRevision == null)
         {
-            this.SetCameraInformationSelect(66);
+            this.SetCameraInformationSelect(Solo8HidManager.HID_INFO_HARDWARE_REVISION_SEL);
             Monitor.Enter(this.infoLock);
             if (this.infoHardwareRevision == null)
             {
@@ -994,7 +994,7 @@ public partial class Solo8HidManager : IDisposable
         Monitor.Exit(this.infoLock);
         if (infoFactoryRevision == null)
         {
-            this.SetCameraInformationSelect(67);
+            this.SetCameraInformationSelect(Solo8HidManager.HID_INFO_FACTORY_REVISION_SEL);
             Monitor.Enter(this.infoLock);
             if (this.infoFactoryRevision == null)
             {
@@ -1013,7 +1013,7 @@ public partial class Solo8HidManager : IDisposable
         Monitor.Exit(this.infoLock);
         if (infoImageSensor == null)
         {
-            this.SetCameraInformationSelect(68);
+            this.SetCameraInformationSelect(Solo8HidManager.HID_INFO_IMAGE_SENSOR_SEL);
             Monitor.Enter(this.infoLock);
             if (this.infoImageSensor == null)
             {
@@ -1032,7 +1032,7 @@ public partial class Solo8HidManager : IDisposable
         Monitor.Exit(this.infoLock);
         if (infoFirmwareVersion == null)
         {
-            this.SetCameraInformationSelect(69);
+            this.SetCameraInformationSelect(Solo8HidManager.HID_INFO_FIRMWARE_VERSION_SEL);
             Monitor.Enter(this.infoLock);
             if (this.infoFirmwareVersion == null)
             {
@@ -1051,7 +1051,7 @@ public partial class Solo8HidManager : IDisposable
         Monitor.Exit(this.infoLock);
         if (infoCameraConfiguration == null)
         {
-            this.SetCameraInformationSelect(70);
+            this.SetCameraInformationSelect(Solo8HidManager.HID_INFO_CONFIG_VERSION_SEL);
             Monitor.Enter(this.infoLock);
             if (this.infoCameraConfiguration == null)
             {
@@ -1074,7 +1074,7 @@ public partial class Solo8HidManager : IDisposable
             // interfaces get an empty string cached so later calls do not ask again.
             if (this.GetInterfaceVersion() >= Solo8HidManager.HID_IFVER_2)
             {
-                this.SetCameraInformationSelect(71);
+                this.SetCameraInformationSelect(Solo8HidManager.HID_INFO_AUTH_SERIAL_NUMBER_SEL);
                 Monitor.Enter(this.infoLock);
                 if (this.infoAuthSerialNumber == null)
                 {
@@ -1115,7 +1115,7 @@ public partial class Solo8HidManager : IDisposable
                 {
                     if (this.GetInterfaceVersion() >= Solo8HidManager.HID_IFVER_1)
                     {
-                        this.SetStatusMessageSelect(4);
+                        this.SetStatusMessageSelect(Solo8HidManager.HID_INFO_VIDEO_FRAME_SEL);
                     }
                     Monitor.Enter(this.frameLock);
                     if (!this.frameValid)
@@ -1176,14 +1176,14 @@ public partial class Solo8HidManager : IDisposable
             {
                 if (this.GetInterfaceVersion() == Solo8HidManager.HID_IFVER_0)
                 {
-                    if (this.hidInputSelectCode != 1)
+                    if (this.hidInputSelectCode != Solo8HidManager.HID_INFO_ROI_VER0_SEL)
                     {
-                        this.SetStatusMessageSelect(1);
+                        this.SetStatusMessageSelect(Solo8HidManager.HID_INFO_ROI_VER0_SEL);
                     }
                 }
                 else
                 {
-                    this.SetStatusMessageSelect(5);
+                    this.SetStatusMessageSelect(Solo8HidManager.HID_INFO_ROI_PTZ_SEL);
                 }
                 Monitor.Enter(this.roiLock);
                 if (!this.roiValid)
@@ -1244,7 +1244,7 @@ public partial class Solo8HidManager : IDisposable
                     Monitor.Enter(this.vctrlLock);
                     this.vctrlValid = false;
                     Monitor.Exit(this.vctrlLock);
-                    this.SetStatusMessageSelect(6);
+                    this.SetStatusMessageSelect(Solo8HidManager.HID_INFO_VIDEO_CONTROL_SEL);
                     Monitor.Enter(this.vctrlLock);
                     if (!this.vctrlValid)
                     {
@@ -1299,7 +1299,7 @@ public partial class Solo8HidManager : IDisposable
                     Monitor.Enter(this.mjpegYuvModeLock);
                     this.mjpegYuvModeValid = false;
                     Monitor.Exit(this.mjpegYuvModeLock);
-                    this.SetStatusMessageSelect(7);
+                    this.SetStatusMessageSelect(Solo8HidManager.HID_INFO_MJPEG_YUV_MODE_SEL);
                     Monitor.Enter(this.mjpegYuvModeLock);
                     if (!this.mjpegYuvModeValid)
                     {
@@ -1332,13 +1332,13 @@ public partial class Solo8HidManager : IDisposable
     }
 
     /// <summary>
-    /// Fixed at 16, the same size as optionsBuffer and hidCameraOptionsSize.
+    /// The size of optionsBuffer.
     /// </summary>
     public int CameraOptionsSize
     {
         get
         {
-            return 16;
+            return Solo8HidManager.hidCameraOptionsSize;
         }
     }
 
@@ -1418,7 +1418,7 @@ public partial class Solo8HidManager : IDisposable
                 Monitor.Wait(this.infoLock, 10);
                 int infoLastSelect = this.infoLastSelect;
                 Monitor.Exit(this.infoLock);
-                if (infoLastSelect == (int)infoSelect)
+                if (infoLastSelect == infoSelect)
                 {
                     break;
                 }
@@ -1450,13 +1450,13 @@ public partial class Solo8HidManager : IDisposable
         camera_Information = null;
         try
         {
-            this.ReadSingleCameraInfo(64);
-            this.ReadSingleCameraInfo(65);
-            this.ReadSingleCameraInfo(66);
-            this.ReadSingleCameraInfo(67);
-            this.ReadSingleCameraInfo(68);
-            this.ReadSingleCameraInfo(69);
-            this.ReadSingleCameraInfo(70);
+            this.ReadSingleCameraInfo(Solo8HidManager.HID_INFO_PRODUCT_NAME_SEL);
+            this.ReadSingleCameraInfo(Solo8HidManager.HID_INFO_SERIAL_NUMBER_SEL);
+            this.ReadSingleCameraInfo(Solo8HidManager.HID_INFO_HARDWARE_REVISION_SEL);
+            this.ReadSingleCameraInfo(Solo8HidManager.HID_INFO_FACTORY_REVISION_SEL);
+            this.ReadSingleCameraInfo(Solo8HidManager.HID_INFO_IMAGE_SENSOR_SEL);
+            this.ReadSingleCameraInfo(Solo8HidManager.HID_INFO_FIRMWARE_VERSION_SEL);
+            this.ReadSingleCameraInfo(Solo8HidManager.HID_INFO_CONFIG_VERSION_SEL);
             // Before interface version 2, select 71 is only requested when the firmware string
             // sorts at or above "SL8_V0.20"; string.Compare is culture-sensitive and a null
             // version sorts lowest, so the auth serial is then left as empty text.
@@ -1464,7 +1464,7 @@ public partial class Solo8HidManager : IDisposable
             {
                 if (string.Compare(this.infoFirmwareVersion, "SL8_V0.20") >= 0)
                 {
-                    this.ReadSingleCameraInfo(71);
+                    this.ReadSingleCameraInfo(Solo8HidManager.HID_INFO_AUTH_SERIAL_NUMBER_SEL);
                 }
                 else
                 {
@@ -1474,11 +1474,11 @@ public partial class Solo8HidManager : IDisposable
                 }
                 // Switches the status select back to 0 on older interfaces once the information
                 // reads are done.
-                this.SetStatusMessageSelect(0);
+                this.SetStatusMessageSelect(Solo8HidManager.HID_INFO_HID_IF_VER_SEL);
             }
             else
             {
-                this.ReadSingleCameraInfo(71);
+                this.ReadSingleCameraInfo(Solo8HidManager.HID_INFO_AUTH_SERIAL_NUMBER_SEL);
             }
             if (!this.hidAsyncCancelPending)
             {
@@ -1566,8 +1566,8 @@ public partial class Solo8HidManager : IDisposable
         }
         this.updateData = firmwareData;
         this.updateBytes = firmwareData.Length;
-        this.updateSectors = 5;
-        this.updateStartPage = 0;
+        this.updateSectors = Solo8HidManager.EEPROM_FIRMWARE_SECTORS;
+        this.updateStartPage = Solo8HidManager.EEPROM_FIRMWARE_START_PAGE;
         this.hidAsyncCancelPending = false;
         this.hidAsyncOperation = AsyncOperationManager.CreateOperation(null);
         Thread thread = new Thread(new ThreadStart(this.DoUpdateThread))
@@ -1603,8 +1603,8 @@ public partial class Solo8HidManager : IDisposable
         this.updateBytes = length;
         byte[] array = new byte[length];
         this.updateData = array;
-        this.updateSectors = 5;
-        this.updateStartPage = 0;
+        this.updateSectors = Solo8HidManager.EEPROM_FIRMWARE_SECTORS;
+        this.updateStartPage = Solo8HidManager.EEPROM_FIRMWARE_START_PAGE;
         if (fileStream.Read(array, 0, length) != this.updateBytes)
         {
             throw new Exception("Error reading firmware file");
@@ -1620,8 +1620,7 @@ public partial class Solo8HidManager : IDisposable
     }
 
     /// <summary>
-    /// Starts a configuration update covering 2 sectors from page 1280, the same values as
-    /// EEPROM_CONFIG_SECTORS and EEPROM_CONFIG_START_PAGE.
+    /// Starts a configuration update covering 2 sectors from page 1280.
     /// </summary>
     public void UpdateCameraConfigurationAsync(byte[] configurationData)
     {
@@ -1640,8 +1639,8 @@ public partial class Solo8HidManager : IDisposable
         }
         this.updateData = configurationData;
         this.updateBytes = configurationData.Length;
-        this.updateSectors = 2;
-        this.updateStartPage = 1280;
+        this.updateSectors = Solo8HidManager.EEPROM_CONFIG_SECTORS;
+        this.updateStartPage = Solo8HidManager.EEPROM_CONFIG_START_PAGE;
         this.hidAsyncCancelPending = false;
         this.hidAsyncOperation = AsyncOperationManager.CreateOperation(null);
         Thread thread = new Thread(new ThreadStart(this.DoUpdateThread))
@@ -1672,8 +1671,8 @@ public partial class Solo8HidManager : IDisposable
         this.updateBytes = length;
         byte[] array = new byte[length];
         this.updateData = array;
-        this.updateSectors = 2;
-        this.updateStartPage = 1280;
+        this.updateSectors = Solo8HidManager.EEPROM_CONFIG_SECTORS;
+        this.updateStartPage = Solo8HidManager.EEPROM_CONFIG_START_PAGE;
         if (fileStream.Read(array, 0, length) != this.updateBytes)
         {
             throw new Exception("Error reading camera configuration file");
@@ -1749,7 +1748,7 @@ public partial class Solo8HidManager : IDisposable
             // Selects the EEPROM status report (select code 240) before any erase, so the input
             // thread starts filling eepromFuncCode, eepromPage, eepromDone and eepromResult that
             // the wait loops below poll.
-            this.SetStatusMessageSelect(240);
+            this.SetStatusMessageSelect(Solo8HidManager.HID_INFO_EEPROM_STATUS_SEL);
             int sector = 0;
             while (sector < this.updateSectors && !this.hidAsyncCancelPending)
             {
@@ -1758,7 +1757,7 @@ public partial class Solo8HidManager : IDisposable
                 this.hidAsyncOperation.Post(progressCallback, sectorProgress);
                 // Each sector spans 256 pages, so for configuration (start page 1280) sector 1
                 // begins at page 1536; for firmware (start page 0) sector 4 begins at page 1024.
-                int sectorPage = sector * 256 + this.updateStartPage;
+                int sectorPage = sector * Solo8HidManager.EEPROM_PAGES_PER_SECTOR + this.updateStartPage;
                 if (!this.EraseEeprom64kSector(sectorPage))
                 {
                     throw new Exception("Erase EEPROM Error");
@@ -1799,12 +1798,12 @@ public partial class Solo8HidManager : IDisposable
             }
             // Rounds up to whole 256-byte pages: 1000 bytes give 4 pages, 1024 give 4, 1025 give
             // 5. An empty file gives 0 pages and only the erase runs.
-            int pageCount = (this.updateBytes + 255) / 256;
+            int pageCount = (this.updateBytes + Solo8HidManager.EEPROM_PAGE_SIZE - 1) / Solo8HidManager.EEPROM_PAGE_SIZE;
             int pageIndex = 0;
             while (pageIndex < pageCount && !this.hidAsyncCancelPending)
             {
                 int targetPage = this.updateStartPage + pageIndex;
-                int offset = pageIndex * 256;
+                int offset = pageIndex * Solo8HidManager.EEPROM_PAGE_SIZE;
                 bool completed = false;
                 // A single wait counter is shared by the checksum wait and the program wait for
                 // the same page, so the two waits together get at most 100 tries of about 10 ms
@@ -1905,7 +1904,7 @@ public partial class Solo8HidManager : IDisposable
         {
             // Always switches the status select back to 0 so the input thread stops tracking
             // EEPROM status, even after an error.
-            this.SetStatusMessageSelect(0);
+            this.SetStatusMessageSelect(Solo8HidManager.HID_INFO_HID_IF_VER_SEL);
         }
         // hidAsyncOperation is cleared before the completion is posted, so IsBusy is already false
         // when the completion handler runs and it may start the next operation.
