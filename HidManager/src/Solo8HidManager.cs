@@ -588,11 +588,10 @@ public partial class Solo8HidManager : IDisposable
         {
             this.hidInputAsyncOperation = AsyncOperationManager.CreateOperation(null);
         }
-        Thread thread = new Thread(new ThreadStart(this.DoInputThread))
+        this.hidInputThread = new Thread(new ThreadStart(this.DoInputThread))
         {
             IsBackground = true
         };
-        this.hidInputThread = thread;
         this.hidInputThread.Start();
     }
 
@@ -905,10 +904,10 @@ public partial class Solo8HidManager : IDisposable
     public int GetInterfaceVersion()
     {
         Monitor.Enter(this.ifverLock);
-        bool flag = this.ifverValid;
+        bool valid = this.ifverValid;
         int version = this.ifverVersion;
         Monitor.Exit(this.ifverLock);
-        if (!flag && this.hidConnected)
+        if (!valid && this.hidConnected)
         {
             this.SetStatusMessageSelect(Solo8HidManager.HID_INFO_HID_IF_VER_SEL);
             Monitor.Enter(this.ifverLock);
@@ -1085,9 +1084,8 @@ public partial class Solo8HidManager : IDisposable
                 return infoAuthSerialNumber;
             }
             Monitor.Enter(this.infoLock);
-            string text = "";
-            this.infoAuthSerialNumber = text;
-            infoAuthSerialNumber = text;
+            this.infoAuthSerialNumber = "";
+            infoAuthSerialNumber = "";
             Monitor.Exit(this.infoLock);
         }
         return infoAuthSerialNumber;
@@ -1101,9 +1099,8 @@ public partial class Solo8HidManager : IDisposable
     public HidFrameStatus GetFrameStatus()
     {
         bool valid;
-        int retries;
         HidFrameStatus result = null;
-        retries = 0;
+        int retries = 0;
         if (this.hidConnected)
         {
             while (result == null && retries < 3)
@@ -1155,9 +1152,8 @@ public partial class Solo8HidManager : IDisposable
     /// </summary>
     public HidRoiStatus GetRoiStatus()
     {
-        int retries;
         HidRoiStatus result = null;
-        retries = 0;
+        int retries = 0;
         Monitor.Enter(this.roiLock);
         this.roiValid = false;
         Monitor.Exit(this.roiLock);
@@ -1355,16 +1351,7 @@ public partial class Solo8HidManager : IDisposable
     {
         get
         {
-            int busy;
-            if (this.hidAsyncOperation == null)
-            {
-                busy = 0;
-            }
-            else
-            {
-                busy = 1;
-            }
-            return busy != 0;
+            return this.hidAsyncOperation != null;
         }
     }
 
@@ -1374,26 +1361,16 @@ public partial class Solo8HidManager : IDisposable
     /// </summary>
     public void ReadCameraInfoAsync()
     {
-        int busy;
-        if (this.hidAsyncOperation == null)
-        {
-            busy = 0;
-        }
-        else
-        {
-            busy = 1;
-        }
-        if (busy != 0)
+        if (this.hidAsyncOperation != null)
         {
             throw new InvalidOperationException("Solo8HidManager control is currently busy.");
         }
         this.hidAsyncCancelPending = false;
         this.hidAsyncOperation = AsyncOperationManager.CreateOperation(null);
-        Thread thread = new Thread(new ThreadStart(this.DoReadCameraInfoThread))
+        this.hidAsyncThread = new Thread(new ThreadStart(this.DoReadCameraInfoThread))
         {
             IsBackground = true
         };
-        this.hidAsyncThread = thread;
         this.hidAsyncThread.Start();
     }
 
@@ -1407,7 +1384,7 @@ public partial class Solo8HidManager : IDisposable
         if (!this.hidAsyncCancelPending)
         {
             this.SetCameraInformationSelect(infoSelect);
-            int num = 0;
+            int polls = 0;
             do
             {
                 if (this.hidAsyncCancelPending)
@@ -1422,12 +1399,12 @@ public partial class Solo8HidManager : IDisposable
                 {
                     break;
                 }
-                num++;
+                polls++;
             }
-            while (num < 200);
-            // Only a real timeout throws; breaking out on a match or on cancel leaves num below
+            while (polls < 200);
+            // Only a real timeout throws; breaking out on a match or on cancel leaves polls below
             // 200.
-            if (num >= 200)
+            if (polls >= 200)
             {
                 throw new TimeoutException("Timeout while reading camera information");
             }
@@ -1440,14 +1417,10 @@ public partial class Solo8HidManager : IDisposable
     /// </summary>
     private void DoReadCameraInfoThread()
     {
-        CameraInformation camera_Information;
-        bool canceled;
-        Exception ex;
-        ReadCameraInfoAsyncCompletedEventArgs e;
         SendOrPostCallback callback = this.ReadCameraInfoAsyncCompletedCallback;
-        ex = null;
-        canceled = false;
-        camera_Information = null;
+        Exception ex = null;
+        bool canceled = false;
+        CameraInformation cameraInformation = null;
         try
         {
             this.ReadSingleCameraInfo(Solo8HidManager.HID_INFO_PRODUCT_NAME_SEL);
@@ -1486,28 +1459,28 @@ public partial class Solo8HidManager : IDisposable
                 string productName = this.infoProductName;
                 string serialNumber = this.infoSerialNumber;
                 string hardwareRevision = this.infoHardwareRevision;
-                string revisionFactory = this.infoFactoryRevision;
+                string factoryRevision = this.infoFactoryRevision;
                 string imageSensor = this.infoImageSensor;
                 string firmwareVersion = this.infoFirmwareVersion;
                 string cameraConfiguration = this.infoCameraConfiguration;
                 string authSerialNumber = this.infoAuthSerialNumber;
                 Monitor.Exit(this.infoLock);
-                camera_Information = new CameraInformation(productName, serialNumber, hardwareRevision, revisionFactory, imageSensor, firmwareVersion, cameraConfiguration, authSerialNumber);
+                cameraInformation = new CameraInformation(productName, serialNumber, hardwareRevision, factoryRevision, imageSensor, firmwareVersion, cameraConfiguration, authSerialNumber);
             }
             else
             {
                 canceled = true;
             }
         }
-        catch (Exception ex2)
+        catch (Exception exception)
         {
-            ex = ex2;
+            ex = exception;
         }
         // Clears the busy marker before posting, the same as the update thread, so a completion
         // handler may start a new async operation.
         AsyncOperation async = this.hidAsyncOperation;
         this.hidAsyncOperation = null;
-        e = new ReadCameraInfoAsyncCompletedEventArgs(ex, canceled, null, camera_Information);
+        ReadCameraInfoAsyncCompletedEventArgs e = new ReadCameraInfoAsyncCompletedEventArgs(ex, canceled, null, cameraInformation);
         async.PostOperationCompleted(callback, e);
     }
 
@@ -1551,16 +1524,7 @@ public partial class Solo8HidManager : IDisposable
     /// </summary>
     public void UpdateFirmwareAsync(byte[] firmwareData)
     {
-        int busy;
-        if (this.hidAsyncOperation == null)
-        {
-            busy = 0;
-        }
-        else
-        {
-            busy = 1;
-        }
-        if (busy != 0)
+        if (this.hidAsyncOperation != null)
         {
             throw new InvalidOperationException("Solo8HidManager control is currently busy.");
         }
@@ -1570,11 +1534,10 @@ public partial class Solo8HidManager : IDisposable
         this.updateStartPage = Solo8HidManager.EEPROM_FIRMWARE_START_PAGE;
         this.hidAsyncCancelPending = false;
         this.hidAsyncOperation = AsyncOperationManager.CreateOperation(null);
-        Thread thread = new Thread(new ThreadStart(this.DoUpdateThread))
+        this.hidAsyncThread = new Thread(new ThreadStart(this.DoUpdateThread))
         {
             IsBackground = true
         };
-        this.hidAsyncThread = thread;
         this.hidAsyncThread.Start();
     }
 
@@ -1585,16 +1548,7 @@ public partial class Solo8HidManager : IDisposable
     /// </summary>
     public void UpdateFirmwareAsync(string firmwareFileName)
     {
-        int busy;
-        if (this.hidAsyncOperation == null)
-        {
-            busy = 0;
-        }
-        else
-        {
-            busy = 1;
-        }
-        if (busy != 0)
+        if (this.hidAsyncOperation != null)
         {
             throw new InvalidOperationException("Solo8HidManager control is currently busy.");
         }
@@ -1611,11 +1565,10 @@ public partial class Solo8HidManager : IDisposable
         }
         this.hidAsyncCancelPending = false;
         this.hidAsyncOperation = AsyncOperationManager.CreateOperation(null);
-        Thread thread = new Thread(new ThreadStart(this.DoUpdateThread))
+        this.hidAsyncThread = new Thread(new ThreadStart(this.DoUpdateThread))
         {
             IsBackground = true
         };
-        this.hidAsyncThread = thread;
         this.hidAsyncThread.Start();
     }
 
@@ -1624,16 +1577,7 @@ public partial class Solo8HidManager : IDisposable
     /// </summary>
     public void UpdateCameraConfigurationAsync(byte[] configurationData)
     {
-        int busy;
-        if (this.hidAsyncOperation == null)
-        {
-            busy = 0;
-        }
-        else
-        {
-            busy = 1;
-        }
-        if (busy != 0)
+        if (this.hidAsyncOperation != null)
         {
             throw new InvalidOperationException("Solo8HidManager control is currently busy.");
         }
@@ -1643,26 +1587,16 @@ public partial class Solo8HidManager : IDisposable
         this.updateStartPage = Solo8HidManager.EEPROM_CONFIG_START_PAGE;
         this.hidAsyncCancelPending = false;
         this.hidAsyncOperation = AsyncOperationManager.CreateOperation(null);
-        Thread thread = new Thread(new ThreadStart(this.DoUpdateThread))
+        this.hidAsyncThread = new Thread(new ThreadStart(this.DoUpdateThread))
         {
             IsBackground = true
         };
-        this.hidAsyncThread = thread;
         this.hidAsyncThread.Start();
     }
 
     public void UpdateCameraConfigurationAsync(string configurationFileName)
     {
-        int busy;
-        if (this.hidAsyncOperation == null)
-        {
-            busy = 0;
-        }
-        else
-        {
-            busy = 1;
-        }
-        if (busy != 0)
+        if (this.hidAsyncOperation != null)
         {
             throw new InvalidOperationException("Solo8HidManager control is currently busy.");
         }
@@ -1679,11 +1613,10 @@ public partial class Solo8HidManager : IDisposable
         }
         this.hidAsyncCancelPending = false;
         this.hidAsyncOperation = AsyncOperationManager.CreateOperation(null);
-        Thread thread = new Thread(new ThreadStart(this.DoUpdateThread))
+        this.hidAsyncThread = new Thread(new ThreadStart(this.DoUpdateThread))
         {
             IsBackground = true
         };
-        this.hidAsyncThread = thread;
         this.hidAsyncThread.Start();
     }
 
@@ -1896,9 +1829,9 @@ public partial class Solo8HidManager : IDisposable
             // canceled.
             canceled = canceled || this.hidAsyncCancelPending;
         }
-        catch (Exception ex2)
+        catch (Exception exception)
         {
-            ex = ex2;
+            ex = exception;
         }
         finally
         {
