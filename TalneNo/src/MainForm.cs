@@ -16,14 +16,14 @@ namespace TalneNo
         public struct UpgradeInfo
         {
             public UInt16 Vid, Pid;
-            public String SerialNumberMatchRE, FirmwareVersion, ConfigVersion;
+            public String FirmwareVersionMatchRE, FirmwareVersion, ConfigVersion;
 
-            public UpgradeInfo(UInt16 _vid, UInt16 _pid, String _serialNumberMatchRE,
+            public UpgradeInfo(UInt16 _vid, UInt16 _pid, String _firmwareVersionMatchRE,
                 String _firmwareVersion, String _configVersion)
             {
                 Vid = _vid;
                 Pid = _pid;
-                SerialNumberMatchRE = _serialNumberMatchRE;
+                FirmwareVersionMatchRE = _firmwareVersionMatchRE;
                 FirmwareVersion = _firmwareVersion;
                 ConfigVersion = _configVersion;
             }
@@ -160,24 +160,24 @@ namespace TalneNo
 
         private byte[] LoadResourceData(String FindName)
         {
-            Assembly myAssembly = Assembly.GetExecutingAssembly();
-            string[] myArray = myAssembly.GetManifestResourceNames();
+            Assembly assembly = Assembly.GetExecutingAssembly();
+            string[] resourceNames = assembly.GetManifestResourceNames();
             byte[] buffer = null;
-            String theResoureName = null;
+            String resourceName = null;
             // Find resource that ends in FindName
-            foreach (String st in myArray)
+            foreach (String st in resourceNames)
             {
                 // The first resource name ending with FindName wins, so two resources sharing a
                 // suffix would be ambiguous.
                 if (st.EndsWith(FindName))
                 {
-                    theResoureName = st;
+                    resourceName = st;
                     break;
                 }
             }
-            if (theResoureName != null)
+            if (resourceName != null)
             {
-                using (System.IO.Stream stream = myAssembly.GetManifestResourceStream(theResoureName))
+                using (System.IO.Stream stream = assembly.GetManifestResourceStream(resourceName))
                 {
                     // The resource length is assumed to fit in an Int32.
                     Int32 fileLength = (Int32)stream.Length;
@@ -220,12 +220,10 @@ namespace TalneNo
             {
                 if (CameraVid == ui.Vid && CameraPid == ui.Pid)
                 {
-                    // The pattern is matched against the firmware version string, not the serial
-                    // number, and only the first entry whose VID, PID and pattern all match is
-                    // used. Order matters: "SL8_.*" does not match "SL8a_..." because the
-                    // underscore must follow "SL8", so the lettered variants reach their own
-                    // entries.
-                    if (Regex.Match(CameraFirmwareVersion, ui.SerialNumberMatchRE).Success)
+                    // Only the first entry whose VID, PID and pattern all match is used. Order
+                    // matters: "SL8_.*" does not match "SL8a_..." because the underscore must
+                    // follow "SL8", so the lettered variants reach their own entries.
+                    if (Regex.Match(CameraFirmwareVersion, ui.FirmwareVersionMatchRE).Success)
                     {
                         // this camera is supported by the updater, so it's a valid camera
                         ValidCamera = true;
